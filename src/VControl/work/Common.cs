@@ -1,0 +1,7 @@
+namespace VControl.work
+{
+    class Common
+    {
+        public static MainWindow mainWindow;
+    }
+}
