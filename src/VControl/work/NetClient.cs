@@ -49,9 +49,13 @@ namespace VControl.work
                     //与远程主机建立连接
                     mSocket.Connect(IPAddress.Parse(serverHost), serverPort);
 
-                    ThreadStart myTs = new ThreadStart(recData);
-                    mThread = new Thread(myTs);
-                    mThread.Start();
+                    //重连时沿用仍在运行的接收线程，只在没有时启动
+                    if (mThread == null || !mThread.IsAlive)
+                    {
+                        ThreadStart myTs = new ThreadStart(recData);
+                        mThread = new Thread(myTs);
+                        mThread.Start();
+                    }
 
                     //发送扫描设备指令
                     string str_send = "RELAY-SCAN_DEVICE-NOW";
@@ -101,6 +105,7 @@ namespace VControl.work
                     try
                     {
                         int recLength = mSocket.Receive(mRecByte, mRecByte.Length, SocketFlags.None);
+                        if (recLength == 0) throw new SocketException((int)SocketError.ConnectionReset);//服务器已关闭连接
                         string recDataStr = Encoding.ASCII.GetString(mRecByte, 0, recLength).TrimEnd('\0');
                         if (RecHandle != null)
                         {
@@ -109,6 +114,8 @@ namespace VControl.work
                     }
                     catch (Exception)
                     {
+                        if (!is_running) break;//已关闭连接，不再重连
+
                         if (RecHandle != null)
                         {
                             RecHandle(serverHost, serverPort, "recData error");//触发事件
