@@ -52,8 +52,7 @@ namespace VControl.work
                     //重连时沿用仍在运行的接收线程，只在没有时启动
                     if (mThread == null || !mThread.IsAlive)
                     {
-                        ThreadStart myTs = new ThreadStart(recData);
-                        mThread = new Thread(myTs);
+                        mThread = new Thread(new ThreadStart(recData));
                         mThread.Start();
                     }
 
@@ -75,8 +74,7 @@ namespace VControl.work
             {
                 try
                 {
-                    ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
-                    mSocket.Send(aSCIIEncoding.GetBytes(strContent));
+                    mSocket.Send(Encoding.ASCII.GetBytes(strContent));
                 }
                 catch (Exception)
                 {
