@@ -152,7 +152,6 @@ namespace VControl
 
 		private void recHandle(string serverHost, int serverPort, string recStr)
 		{
-			string msg = "serverHost:" + serverHost + " serverPort:" + serverPort + " recStr:" + recStr;
 			listTig.Add("rec:" + recStr);
 
 			//扫描设备后测试指令
