@@ -80,7 +80,7 @@ namespace VControl.stubs
                 StringBuilder states = new StringBuilder();
                 lock (channels)
                 {
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < channels.Length; i++)
                     {
                         channels[i] = (value & (1 << i)) != 0;
                         states.Append(channels[i] ? '1' : '0');
